@@ -332,7 +332,7 @@ namespace NPMUpdater
 
                     strResponse = wc.OpenRead(sSource);
                     strResponse.ReadTimeout = 3000;
-                    strLocal = new FileStream("ePorts.dat", FileMode.Create, FileAccess.Write, FileShare.None);
+                    strLocal = new FileStream("EPORTS.DAT", FileMode.Create, FileAccess.Write, FileShare.None);
                     int byteSize;
                     byte[] downBuffer = new byte[2048];
 
