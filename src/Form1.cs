@@ -290,7 +290,7 @@ namespace NPMUpdater
         /// <param name="TotalBytes"></param>
         private void UpdateProgress(Int64 BytesRead, Int64 TotalBytes)
         {
-            PercentProgress = Convert.ToInt32(BytesRead * 100 / TotalBytes);
+            PercentProgress = TotalBytes > 0 ? Convert.ToInt32(BytesRead * 100 / TotalBytes) : 0;
             this.progressBar1.Value = PercentProgress;
         }//End UpdateProgress()
 
@@ -325,6 +325,7 @@ namespace NPMUpdater
                 try
                 {
                     string sSource = "http://updates.example/ENPMUpdater/ePorts.bin";
+                    string sFileName = Application.StartupPath.ToString() + @"\EPORTS.DAT";
                     webRequest = (System.Net.HttpWebRequest)WebRequest.Create(sSource);
                     webRequest.Credentials = System.Net.CredentialCache.DefaultCredentials;
                     webResponse = (HttpWebResponse)webRequest.GetResponse();
@@ -332,7 +333,7 @@ namespace NPMUpdater
 
                     strResponse = wc.OpenRead(sSource);
                     strResponse.ReadTimeout = 3000;
-                    strLocal = new FileStream("EPORTS.DAT", FileMode.Create, FileAccess.Write, FileShare.None);
+                    strLocal = new FileStream(sFileName + ".part", FileMode.Create, FileAccess.Write, FileShare.None);
                     int byteSize;
                     byte[] downBuffer = new byte[2048];
 
@@ -342,6 +343,11 @@ namespace NPMUpdater
 
                         this.Invoke(new UpdateProgessCallback(this.UpdateProgress), new object[] { strLocal.Length, fileSize });
                     }
+
+                    // Replace the installed file only once the whole download has arrived
+                    strLocal.Close();
+                    File.Copy(sFileName + ".part", sFileName, true);
+                    File.Delete(sFileName + ".part");
                 }
                 catch (System.Exception ex)
                 {
@@ -371,6 +377,7 @@ namespace NPMUpdater
                 try
                 {
                     string sSource = "http://updates.example/ENPMUpdater/ralleNex%20Net%20Monitor.exe";
+                    string sFileName = Application.StartupPath.ToString() + @"\ralleNex Net Monitor.exe";
                     webRequest = (System.Net.HttpWebRequest)WebRequest.Create(sSource);
                     webRequest.Credentials = System.Net.CredentialCache.DefaultCredentials;
                     webResponse = (HttpWebResponse)webRequest.GetResponse();
@@ -378,7 +385,7 @@ namespace NPMUpdater
 
                     strResponse = wc.OpenRead(sSource);
                     strResponse.ReadTimeout = 3000;
-                    strLocal = new FileStream("ralleNex Net Monitor.exe", FileMode.Create, FileAccess.Write, FileShare.None);
+                    strLocal = new FileStream(sFileName + ".part", FileMode.Create, FileAccess.Write, FileShare.None);
                     int byteSize;
                     byte[] downBuffer = new byte[2048];
 
@@ -388,6 +395,11 @@ namespace NPMUpdater
 
                         this.Invoke(new UpdateProgessCallback(this.UpdateProgress), new object[] { strLocal.Length, fileSize });
                     }
+
+                    // Replace the installed file only once the whole download has arrived
+                    strLocal.Close();
+                    File.Copy(sFileName + ".part", sFileName, true);
+                    File.Delete(sFileName + ".part");
                 }
                 catch (System.Exception ex)
                 {

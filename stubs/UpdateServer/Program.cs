@@ -1,4 +1,5 @@
-// Stand-in for the update server updates.example. Arguments: the port and the folder whose files it serves.
+// Stand-in for the update server updates.example. Arguments: the port, the folder whose files it serves and,
+// optionally, a byte count after which each file download stalls, as a dropped network does.
 // Reached through http_proxy, so it takes proxy-style requests that carry the full URL.
 // POST /ENPMUpdater/Updater.aspx answers the Updates header: 1 if DBVer differs from the served ePorts.bin,
 // plus 2 if ProgVer differs from the served program; GET /ENPMUpdater/<file> answers that file.
@@ -7,6 +8,7 @@ using System.Net;
 using System.Web;
 
 var folder = args[1];
+var stallAfter = args.Length > 2 ? int.Parse(args[2]) : int.MaxValue;
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://*:{args[0]}/");
 listener.Start();
@@ -41,6 +43,13 @@ void Answer(HttpListenerContext context)
     {
         var bytes = File.ReadAllBytes(file);
         response.ContentLength64 = bytes.Length;
+        if (bytes.Length > stallAfter)
+        {
+            response.OutputStream.Write(bytes, 0, stallAfter);
+            response.OutputStream.Flush();
+            Console.WriteLine($"GET {path} -> stalled after {stallAfter} of {bytes.Length} bytes");
+            Thread.Sleep(Timeout.Infinite);
+        }
         response.OutputStream.Write(bytes);
         Console.WriteLine($"GET {path} -> {bytes.Length} bytes");
     }

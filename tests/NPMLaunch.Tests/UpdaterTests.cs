@@ -74,19 +74,25 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public void DatabaseThatCannotBeWrittenIsLogged()
+    public void StalledDownloadsLeaveTheInstalledFilesInPlace()
     {
-        Directory.CreateDirectory(Path.Combine(install, "EPORTS.DAT"));
+        File.WriteAllText(Path.Combine(install, "EPORTS.DAT"), "$2025.01.01$\n");
         Install(Program, Program);
-        var log = Run();
+        var installedProgram = File.ReadAllBytes(Path.Combine(install, Program));
+        File.Copy(Path.Combine(install, "NPMLaunch.exe"), Path.Combine(served, Program), true);
+        var log = Run(stallAfter: 20);
+        Assert.Contains("-> Updates=3", serverOutput);
         Assert.Contains("Error downloading database update", log);
+        Assert.Contains("Error downloading Packet Monitor Program update", log);
+        Assert.Equal("$2025.01.01$\n", File.ReadAllText(Path.Combine(install, "EPORTS.DAT")));
+        Assert.Equal(installedProgram, File.ReadAllBytes(Path.Combine(install, Program)));
         Assert.True(ProgramStarted());
     }
 
     void Install(string servedName, string installedName) =>
         File.Copy(Path.Combine(served, servedName), Path.Combine(install, installedName));
 
-    string Run(bool withServer = true)
+    string Run(bool withServer = true, int? stallAfter = null)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -94,9 +100,12 @@ public class UpdaterTests : IDisposable
         listener.Stop();
         if (withServer)
         {
-            server = Process.Start(new ProcessStartInfo("dotnet") {
+            var serverStart = new ProcessStartInfo("dotnet") {
                 ArgumentList = { Path.Combine(Root, "stubs", "UpdateServer", "bin", Configuration, "net10.0", "UpdateServer.dll"), port.ToString(), served },
-                RedirectStandardOutput = true })!;
+                RedirectStandardOutput = true };
+            if (stallAfter != null)
+                serverStart.ArgumentList.Add(stallAfter.ToString()!);
+            server = Process.Start(serverStart)!;
             Assert.StartsWith("Listening", server.StandardOutput.ReadLine());
         }
         var start = new ProcessStartInfo("mono", "NPMLaunch.exe") { WorkingDirectory = install };
