@@ -70,7 +70,7 @@ namespace NPMUpdater
         private string GetDatabaseVersion()
         {
             string sDBVersion = "X";
-            string sFileName = Application.StartupPath.ToString() + @"\EPORTS.DAT";
+            string sFileName = Application.StartupPath + @"\EPORTS.DAT";
             StreamReader objReader = null;
             bool bFoundFileVersion = false;
             string[] line = null;
@@ -90,7 +90,7 @@ namespace NPMUpdater
                             if (line.Length > 1)
                             {
                                 bFoundFileVersion = true;
-                                sDBVersion = line[1].ToString();
+                                sDBVersion = line[1];
                             }
                         }
                     }
@@ -111,7 +111,7 @@ namespace NPMUpdater
         private string GetProgramVersion()
         {
             string sVersion = "X";
-            string sFileName = Application.StartupPath.ToString() + @"\ralleNex Net Monitor.exe";
+            string sFileName = Application.StartupPath + @"\ralleNex Net Monitor.exe";
 
             try
             {
@@ -128,8 +128,7 @@ namespace NPMUpdater
             this.listBox1.Items.Add("Checking for available updates");
             thrWaitToRead = new Thread(new ThreadStart(this.WaitToRead));
             this.thrWaitToRead.Start();
-            int n = 20;
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < 20; i++)
             {
                 // Sleep 100ms
                 Thread.Sleep(100);
@@ -147,8 +146,7 @@ namespace NPMUpdater
                 myWebRequest.Timeout = 3000;
 
                 // Create POST data and convert it to a byte array.
-                string postData = sPostData;
-                byte[] byteArray = Encoding.UTF8.GetBytes(postData);
+                byte[] byteArray = Encoding.UTF8.GetBytes(sPostData);
 
                 // Set the ContentType property of the WebRequest.
                 myWebRequest.ContentType = "application/x-www-form-urlencoded";
@@ -175,7 +173,7 @@ namespace NPMUpdater
                 myWebResponse.Close();
 
                 HttpStatusCode respStatus = ((HttpWebResponse)myWebResponse).StatusCode;
-                if (respStatus.ToString() == "OK")
+                if (respStatus == HttpStatusCode.OK)
                 {
                     // Read the update flags from the response header
                     try
@@ -262,14 +260,13 @@ namespace NPMUpdater
             this.listBox1.Items.Add("Done checking for updates");
             thrWaitToRead = new Thread(new ThreadStart(this.WaitToRead));
             this.thrWaitToRead.Start();
-            int n = 15;
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < 15; i++)
             {
                 // Sleep 250ms
                 Thread.Sleep(250);
                 Application.DoEvents();
             }
-            string sFileName = Application.StartupPath.ToString() + @"\ralleNex Net Monitor.exe";
+            string sFileName = Application.StartupPath + @"\ralleNex Net Monitor.exe";
             Process.Start(sFileName);
             this.Close();
         }
@@ -325,7 +322,7 @@ namespace NPMUpdater
                 try
                 {
                     string sSource = "http://updates.example/ENPMUpdater/ePorts.bin";
-                    string sFileName = Application.StartupPath.ToString() + @"\EPORTS.DAT";
+                    string sFileName = Application.StartupPath + @"\EPORTS.DAT";
                     webRequest = (System.Net.HttpWebRequest)WebRequest.Create(sSource);
                     webRequest.Credentials = System.Net.CredentialCache.DefaultCredentials;
                     webResponse = (HttpWebResponse)webRequest.GetResponse();
@@ -377,7 +374,7 @@ namespace NPMUpdater
                 try
                 {
                     string sSource = "http://updates.example/ENPMUpdater/ralleNex%20Net%20Monitor.exe";
-                    string sFileName = Application.StartupPath.ToString() + @"\ralleNex Net Monitor.exe";
+                    string sFileName = Application.StartupPath + @"\ralleNex Net Monitor.exe";
                     webRequest = (System.Net.HttpWebRequest)WebRequest.Create(sSource);
                     webRequest.Credentials = System.Net.CredentialCache.DefaultCredentials;
                     webResponse = (HttpWebResponse)webRequest.GetResponse();

@@ -26,7 +26,7 @@ namespace NPMUpdater
         /// <param name="sText">Text to record</param>
         public void WriteToLog(string sText)
         {
-            string sFileName = Application.StartupPath.ToString() + @"\UpdateHistory.log";
+            string sFileName = Application.StartupPath + @"\UpdateHistory.log";
             File.AppendAllText(sFileName, DateTime.Now.ToString() + " " + sText.TrimEnd() + Environment.NewLine);
         }//End WriteToLog()
     }// End class
