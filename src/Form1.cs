@@ -30,7 +30,7 @@ namespace NPMUpdater
         // Thread control var
         private bool bThreadIsFinished = true;
         // Delegate class for progress update
-        private delegate void UpdateProgessCallback(Int64 BytesRead, Int64 TotalBytes);
+        private delegate void UpdateProgressCallback(Int64 BytesRead, Int64 TotalBytes);
 
         private delegate void SetTextCallback(string text);
 
@@ -302,12 +302,12 @@ namespace NPMUpdater
             /// <summary>
             /// Initializes the parameter values
             /// </summary>
-            /// <param name="s1">File to download</param>
-            /// <param name="s2">File to download to</param>
-            public DownloadParameters(string s1, string s2)
+            /// <param name="sFromFile">File to download</param>
+            /// <param name="sToFile">File to download to</param>
+            public DownloadParameters(string sFromFile, string sToFile)
             {
-                this.sFromFile = s1;
-                this.sToFile = s2;
+                this.sFromFile = sFromFile;
+                this.sToFile = sToFile;
             }
         }//End download. class
 
@@ -338,7 +338,7 @@ namespace NPMUpdater
                     {
                         strLocal.Write(downBuffer, 0, byteSize);
 
-                        this.Invoke(new UpdateProgessCallback(this.UpdateProgress), new object[] { strLocal.Length, fileSize });
+                        this.Invoke(new UpdateProgressCallback(this.UpdateProgress), new object[] { strLocal.Length, fileSize });
                     }
 
                     // Replace the installed file only once the whole download has arrived
@@ -390,7 +390,7 @@ namespace NPMUpdater
                     {
                         strLocal.Write(downBuffer, 0, byteSize);
 
-                        this.Invoke(new UpdateProgessCallback(this.UpdateProgress), new object[] { strLocal.Length, fileSize });
+                        this.Invoke(new UpdateProgressCallback(this.UpdateProgress), new object[] { strLocal.Length, fileSize });
                     }
 
                     // Replace the installed file only once the whole download has arrived
